@@ -1,0 +1,149 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Linq;
+
+namespace Intel.SBA.SbaCcf
+{
+    /// <summary>
+    /// Static helpers for finding and launching the dashboard and for checking this app's
+    /// registration.
+    /// </summary>
+    public static class SbaCcfCfg
+    {
+        private const string CcfRegPath = @"SOFTWARE\Intel\STC\Gadgets";
+        private const string CcfGadgetPath = @"Intel\STC\Gadgets";
+        private const string MinTliVersion = "2.5";
+        
+        private const string SbaCcfResourcesDll = "SbaCcfResources.dll";
+        private const string SbaCcfGadgetDescriptionFile = "SbaCcfGadgetDescription.txt";
+        private const string SbaCcfGadgetIconFile = "SbaCcfGadgetIcon.png";
+        
+        private const string SbaCcfGadgetDescriptionFileOutExt = ".xml";
+        private const string SbaCcfGadgetIconFileOutExt = ".png";
+
+        [DllImport("user32.dll")]
+        private static extern bool SetForegroundWindow(IntPtr hWnd);
+
+        public static bool IsSbaRegistryToCcf()
+        {
+            try
+            {
+                // The app type id from the transport is wrapped in braces to form the subkey name.
+                string cleanGUID = "{" + SbaCcf.Instance.AppData("APP_TYPE_ID") + "}";
+                // Opens for writing, so a caller without write access to the key gets false
+                // through the catch even when the key exists.
+                var registryKey = Registry.LocalMachine.OpenSubKey(CcfRegPath + "\\" + cleanGUID, true);
+                if (registryKey == null)
+                {
+                    return false;
+                }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            return true;
+        }
+
+        public static bool RegisterSbaIntoCcf()
+        {
+            return false;
+        }
+
+        public static bool UnregistrySbaFromCcf()
+        {
+            return false;
+        }
+
+        public static bool RunCcfDashboard(bool taskTrayOnly)
+        {
+            try
+            {
+                string ccfFile = CcfExeFullName();
+                if (!string.IsNullOrEmpty(ccfFile))
+                {
+                    ProcessStartInfo psi = new ProcessStartInfo(ccfFile);
+                    if (taskTrayOnly)
+                    {
+                        psi.Arguments = "tasktrayonly";
+                    }
+                    Process.Start(psi);
+
+                    // make sure Ccf is showing
+                    Thread.Sleep(1000);
+                    var ccfProcess = Process.GetProcessesByName("CCDash");
+                    if (ccfProcess.Any())
+                    {
+                        // Only the first matching process is used; MainWindowHandle can still be
+                        // zero if it has no window yet.
+                        SetForegroundWindow(ccfProcess[0].MainWindowHandle);
+                    }
+                    return true;
+                }
+                return false;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        public static bool IsCcfInstalled()
+        {
+            string ccfFile = CcfExeFullName();
+            if (!string.IsNullOrEmpty(ccfFile))
+            {
+                return true;
+            }
+            return false;
+        }
+        
+        /// <summary>
+        /// Returns an empty string, never null, when the registry key, the value or both
+        /// executables are missing.
+        /// </summary>
+        private static string CcfExeFullName()
+        {
+            string fqn = string.Empty;
+            string oldExeName = "ccdash.exe";
+            string newExeName = "IntelConnectCenter.exe";
+            try
+            {
+                const string ccdRegKeyLoc = @"Software\Intel\WirelessCCD";
+
+                // get registry key
+                string binDir;
+
+                RegistryKey ccdKey = Registry.LocalMachine.OpenSubKey(ccdRegKeyLoc);
+
+                // A missing key or value throws here and is swallowed, giving an empty result.
+                binDir = ccdKey.GetValue("PROSetBinDir").ToString();
+
+                string tryFile;
+                
+                // first newExeName
+                tryFile = binDir + newExeName;
+                if (File.Exists(tryFile))
+                {
+                    fqn = tryFile;
+                }
+                else
+                {
+                    tryFile = binDir + oldExeName;
+                    if (File.Exists(tryFile))
+                    {
+                        fqn = tryFile;
+                    }
+                }
+            }
+            catch
+            {
+            }
+            return fqn;
+        }
+    }
+}
