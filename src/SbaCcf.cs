@@ -152,9 +152,30 @@ namespace Intel.SBA.SbaCcf
 
         /// <summary>
         /// Every call goes through this static transport, shared by all users of the singleton; it
-        /// starts as the NULL transport.
+        /// is the NULL transport when the TLI library cannot be loaded.
         /// </summary>
-        internal static ISbaTli tli = SbaTliNULL.Instance;
+        internal static ISbaTli tli = loadTli();
+
+        private static ISbaTli loadTli()
+        {
+            try
+            {
+                return speedyTli();
+            }
+            catch (System.Exception)
+            {
+                return SbaTliNULL.Instance;
+            }
+        }
+
+        /// <summary>
+        /// Kept apart so that a missing TLI library fails here, inside loadTli's try.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static ISbaTli speedyTli()
+        {
+            return SbaTliSpeedy.Instance;
+        }
         
         public void SetLogger(LoggerDelegate logger)
         {

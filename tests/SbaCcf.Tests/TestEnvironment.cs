@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using Xunit;
 
-namespace SbaCcf.Tests
+// The tests share SbaCcf's singleton and transport, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Intel.SBA.SbaCcf.Tests
 {
     /// <summary>
     /// Points Mono's emulated registry (its LocalMachine store) at a new temporary folder when the

@@ -1,8 +1,7 @@
 using System;
-using Intel.SBA.SbaCcf;
 using Xunit;
 
-namespace SbaCcf.Tests
+namespace Intel.SBA.SbaCcf.Tests
 {
     public class UtilsTests
     {
