@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Linq;
+using System.Reflection;
 
 namespace Intel.SBA.SbaCcf
 {
@@ -49,14 +50,58 @@ namespace Intel.SBA.SbaCcf
             return true;
         }
 
+        /// <summary>
+        /// Creates this app's key and writes the gadget description and icon, taken from
+        /// SbaCcfResources.dll beside this assembly, into the common application data folder.
+        /// </summary>
         public static bool RegisterSbaIntoCcf()
         {
-            return false;
+            try
+            {
+                string cleanGUID = "{" + SbaCcf.Instance.AppData("APP_TYPE_ID") + "}";
+                Registry.LocalMachine.CreateSubKey(CcfRegPath + "\\" + cleanGUID).Close();
+                // CodeBase rather than Location, which a host that shadow-copies points elsewhere.
+                string thisDll = new Uri(typeof(SbaCcfCfg).Assembly.CodeBase).LocalPath;
+                Assembly resources = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(thisDll), SbaCcfResourcesDll));
+                Directory.CreateDirectory(GadgetFile(""));
+                WriteResource(resources, SbaCcfGadgetDescriptionFile, GadgetFile(cleanGUID + SbaCcfGadgetDescriptionFileOutExt));
+                WriteResource(resources, SbaCcfGadgetIconFile, GadgetFile(cleanGUID + SbaCcfGadgetIconFileOutExt));
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            return true;
         }
 
         public static bool UnregistrySbaFromCcf()
         {
-            return false;
+            try
+            {
+                string cleanGUID = "{" + SbaCcf.Instance.AppData("APP_TYPE_ID") + "}";
+                Registry.LocalMachine.DeleteSubKey(CcfRegPath + "\\" + cleanGUID);
+                File.Delete(GadgetFile(cleanGUID + SbaCcfGadgetDescriptionFileOutExt));
+                File.Delete(GadgetFile(cleanGUID + SbaCcfGadgetIconFileOutExt));
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            return true;
+        }
+
+        private static string GadgetFile(string name)
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), CcfGadgetPath, name);
+        }
+
+        private static void WriteResource(Assembly resources, string resource, string file)
+        {
+            using (Stream from = resources.GetManifestResourceStream(resource))
+            using (Stream to = File.Create(file))
+            {
+                from.CopyTo(to);
+            }
         }
 
         public static bool RunCcfDashboard(bool taskTrayOnly)
