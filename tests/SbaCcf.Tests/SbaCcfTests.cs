@@ -105,6 +105,30 @@ namespace Intel.SBA.SbaCcf.Tests
         }
 
         [Fact]
+        public void FailedInitShowsInStatusAndLaterCallsThrow()
+        {
+            string notAFolder = Path.Combine(_dir, "file");
+            File.WriteAllText(notAFolder, "");
+            Environment.SetEnvironmentVariable("SPEEDY_TLI_DIR", notAFolder);
+
+            Assert.Equal(SbaCcf.SbaCcfStatus.SBACCF_NOT_AVAILABLE, _ccf.Init(App));
+            Assert.False(_ccf.IsAvailable);
+            var e = Assert.Throws<SbaCcfException>(() => _ccf.FindAssociates(new List<SbaCcfAssociate>()));
+            Assert.StartsWith("SbaCcf Status is : SBACCF_NOT_AVAILABLE (", e._details);
+        }
+
+        [Fact]
+        public void RestartListensAgain()
+        {
+            Tli bob = Peer("bob", App);
+            _ccf.SetTheNewConversationHandler(c => 0);
+            Assert.True(_ccf.Restart());
+
+            TliLink link;
+            Assert.True(bob.Invite(bob.FindPeers().Single(p => p.Name == "alice"), 5000, out link));
+        }
+
+        [Fact]
         public void GetVersionsNamesLibraryAndTransport()
         {
             string sbaCcf, tli;
