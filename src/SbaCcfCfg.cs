@@ -33,8 +33,7 @@ namespace Intel.SBA.SbaCcf
         {
             try
             {
-                // The app type id from the transport is wrapped in braces to form the subkey name.
-                string cleanGUID = "{" + SbaCcf.Instance.AppData("APP_TYPE_ID") + "}";
+                string cleanGUID = GadgetName();
                 // Opens for writing, so a caller without write access to the key gets false
                 // through the catch even when the key exists.
                 var registryKey = Registry.LocalMachine.OpenSubKey(CcfRegPath + "\\" + cleanGUID, true);
@@ -58,7 +57,7 @@ namespace Intel.SBA.SbaCcf
         {
             try
             {
-                string cleanGUID = "{" + SbaCcf.Instance.AppData("APP_TYPE_ID") + "}";
+                string cleanGUID = GadgetName();
                 Registry.LocalMachine.CreateSubKey(CcfRegPath + "\\" + cleanGUID).Close();
                 // CodeBase rather than Location, which a host that shadow-copies points elsewhere.
                 string thisDll = new Uri(typeof(SbaCcfCfg).Assembly.CodeBase).LocalPath;
@@ -78,7 +77,7 @@ namespace Intel.SBA.SbaCcf
         {
             try
             {
-                string cleanGUID = "{" + SbaCcf.Instance.AppData("APP_TYPE_ID") + "}";
+                string cleanGUID = GadgetName();
                 Registry.LocalMachine.DeleteSubKey(CcfRegPath + "\\" + cleanGUID);
                 File.Delete(GadgetFile(cleanGUID + SbaCcfGadgetDescriptionFileOutExt));
                 File.Delete(GadgetFile(cleanGUID + SbaCcfGadgetIconFileOutExt));
@@ -88,6 +87,14 @@ namespace Intel.SBA.SbaCcf
                 return false;
             }
             return true;
+        }
+
+        /// <summary>
+        /// The app type id from the transport, wrapped in braces: the subkey and file name.
+        /// </summary>
+        private static string GadgetName()
+        {
+            return "{" + SbaCcf.Instance.AppData("APP_TYPE_ID") + "}";
         }
 
         private static string GadgetFile(string name)

@@ -87,7 +87,7 @@ namespace SpeedyTli
                 _me.Process = System.Diagnostics.Process.GetCurrentProcess().Id;
                 _me.Write(_dir);
                 Task.Run(() => Listen(_listener));
-                _peersSeen = PeerIDs();
+                _peersSeen = PeerIDs(FindPeers());
                 if (_watch == null)
                 {
                     _watch = new Timer(_ => Watch(), null, 200, 200);
@@ -209,13 +209,14 @@ namespace SpeedyTli
         {
             try
             {
-                string seen = PeerIDs();
+                List<TliPeer> peers = FindPeers();
+                string seen = PeerIDs(peers);
                 if (seen != _peersSeen)
                 {
                     _peersSeen = seen;
                     if (AssociatesChangeHandler != null)
                     {
-                        AssociatesChangeHandler(FindPeers().Count);
+                        AssociatesChangeHandler(peers.Count);
                     }
                 }
             }
@@ -224,9 +225,9 @@ namespace SpeedyTli
             }
         }
 
-        private string PeerIDs()
+        private static string PeerIDs(List<TliPeer> peers)
         {
-            return string.Join(",", FindPeers().Select(p => p.ID).OrderBy(id => id));
+            return string.Join(",", peers.Select(p => p.ID).OrderBy(id => id));
         }
     }
 }
