@@ -34,13 +34,12 @@ namespace Intel.SBA.SbaCcf
             try
             {
                 string cleanGUID = GadgetName();
-                // Opens for writing, so a caller without write access to the key gets false
-                // through the catch even when the key exists.
-                var registryKey = Registry.LocalMachine.OpenSubKey(CcfRegPath + "\\" + cleanGUID, true);
+                var registryKey = Registry.LocalMachine.OpenSubKey(CcfRegPath + "\\" + cleanGUID);
                 if (registryKey == null)
                 {
                     return false;
                 }
+                registryKey.Close();
             }
             catch (Exception)
             {
@@ -127,7 +126,7 @@ namespace Intel.SBA.SbaCcf
 
                     // make sure Ccf is showing
                     Thread.Sleep(1000);
-                    var ccfProcess = Process.GetProcessesByName("CCDash");
+                    var ccfProcess = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(ccfFile));
                     if (ccfProcess.Any())
                     {
                         // Only the first matching process is used; MainWindowHandle can still be
@@ -174,6 +173,7 @@ namespace Intel.SBA.SbaCcf
 
                 // A missing key or value throws here and is swallowed, giving an empty result.
                 binDir = ccdKey.GetValue("PROSetBinDir").ToString();
+                ccdKey.Close();
 
                 string tryFile;
                 

@@ -263,9 +263,15 @@ private List<string> _messages = null;
    		}
    	}
    	
+   	/// <summary>
+   	/// Messages received before the remote side closed can still be read.
+   	/// </summary>
    	public string GetNextMessage()
    	{
-   		chkState();
+   		if (State != SbaCcfConversationState.Conversation_Terminated)
+   		{
+   			chkState();
+   		}
    		string msg = null;
    		lock (SyncObject)
    		{
@@ -291,13 +297,12 @@ private List<string> _messages = null;
    	}
 
    	/// <summary>
-   	/// Always returns 0, ignoring what the transport returns.
+   	/// Returns what the transport returns: 0 once the message is sent.
    	/// </summary>
    	public int SendMessage(string msg)
    	{
    		chkState();
-   		SbaCcf.tli.SendMessage(this.tliData, msg, errHandler);
-		return 0;
+   		return SbaCcf.tli.SendMessage(this.tliData, msg, errHandler);
    	}
         
 /// <summary>

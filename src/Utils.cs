@@ -17,11 +17,11 @@ namespace Intel.SBA.SbaCcf
         }
         public static string GetCurrentExecutableName()
         {
-            return Path.GetFileName(Assembly.GetEntryAssembly().FullName);
+            return Path.GetFileName(Assembly.GetEntryAssembly().Location);
         }
         public static string GetCurrentExecutablePath()
         {
-            return Path.GetFullPath(Assembly.GetEntryAssembly().FullName);
+            return Path.GetFullPath(Assembly.GetEntryAssembly().Location);
         }
         
         public static string GetCurrentExecutableDirectory()
@@ -40,7 +40,7 @@ namespace Intel.SBA.SbaCcf
             }
             // System.Version needs at least two parts; example: "2" becomes "2.0", and an empty
             // string becomes "0.0".
-            if (ver01.Length < 2)
+            if (ver01.IndexOf('.') < 0)
             {
                 ver01 += ".0";
             }
@@ -48,7 +48,7 @@ namespace Intel.SBA.SbaCcf
             {
                 ver02 = "0";
             }
-            if (ver02.Length < 2)
+            if (ver02.IndexOf('.') < 0)
             {
                 ver02 += ".0";
             }
@@ -139,6 +139,7 @@ namespace Intel.SBA.SbaCcf
                             catch (System.Exception)
                             {
                             }
+                            svc.Refresh();
                             isRunning = svc.Status == ServiceControllerStatus.Running;
                         }
                     }
@@ -157,6 +158,7 @@ namespace Intel.SBA.SbaCcf
                     // service has not reached Running by then.
                     for (int i = 0; i < 10; i++)
                     {
+                        svc.Refresh();
                         isRunning = svc.Status == ServiceControllerStatus.Running; 
                         if (isRunning)
                         {
@@ -167,6 +169,7 @@ namespace Intel.SBA.SbaCcf
                     break;
                 }
             }
+            Array.ForEach(theServices, svc => svc.Dispose());
             return isRunning;
         }
         
@@ -201,7 +204,7 @@ namespace Intel.SBA.SbaCcf
                 {
                     // Additional security check: the process is running, but, is it running as the same
                     // user that this process is running as? If so, then we can start it - otherwise, it will hang
-                    if (CheckProcessOwner(name, Environment.UserName))
+                    if (CheckProcessOwner(compareString, Environment.UserName))
                     {
                         break;
                     }

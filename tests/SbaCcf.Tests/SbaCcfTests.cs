@@ -233,8 +233,9 @@ namespace Intel.SBA.SbaCcf.Tests
             TliLink bobLink;
             SbaCcfConversation c = Talk(out bobLink);
 
-            c.SendMessage("héllo");
+            Assert.Equal(0, c.SendMessage("héllo"));
             Assert.Equal("héllo", Read(bobLink));
+            Assert.NotEqual(0, c.SendMessage(null));
 
             bobLink.Send(Utils.string2bytes("one"));
             bobLink.Send(Utils.string2bytes("twö"));
@@ -260,9 +261,11 @@ namespace Intel.SBA.SbaCcf.Tests
         {
             TliLink bobLink;
             SbaCcfConversation c = Talk(out bobLink);
+            bobLink.Send(Utils.string2bytes("bye"));
             bobLink.Close();
             WaitFor(() => c.State == SbaCcfConversationState.Conversation_Terminated);
             Assert.True(Notified(SbaCcfConversationNotification.Conversation_Closed_Remote));
+            Assert.Equal("bye", c.GetNextMessage());
         }
 
         [Fact]

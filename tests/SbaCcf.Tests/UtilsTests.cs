@@ -20,6 +20,7 @@ namespace Intel.SBA.SbaCcf.Tests
             Assert.Equal(0, Utils.CompareVersions("", "0.0"));
             Assert.Equal(0, Utils.CompareVersions(null, "0"));
             Assert.Equal(0, Utils.CompareVersions("2.5b", "2.50"));
+            Assert.True(Utils.CompareVersions("10", "9.5") > 0);
         }
 
         [Fact]
