@@ -71,8 +71,8 @@ namespace Intel.SBA.SbaCcf
         {
             SbaCCfVersion = "SbaCcf: " + _version;
 
-            string tliImpl = null;
-            string tliVer = null;
+            string tliImpl;
+            string tliVer;
             tli.GetVersion(out tliImpl, out tliVer);
             if (String.IsNullOrEmpty(tliVer))
             {
@@ -350,14 +350,13 @@ namespace Intel.SBA.SbaCcf
         {
             // Throws unless the service is ready, before any conversation is created.
             chkStatus();           
-            SbaCcfConversation c = null;
             if (associate == null || !associate.IsConnected)
             {
                 SbaCcfException.Throw(String.Format("Invalid Colleague for new conversation"));
             }
             // Throws if a conversation with this associate already exists, so there is at most one
             // per associate.
-            c = conversationNew(associate);
+            SbaCcfConversation c = conversationNew(associate);
             c.NotificationHandler = ConversationChange;
             c.Initiate(invitationTimeOut);
             // An invitation that was not accepted is removed from the list and ended, and the
@@ -378,18 +377,16 @@ namespace Intel.SBA.SbaCcf
         /// <returns></returns>
         private SbaCcfConversation findConversation(SbaCcfAssociate associate)
         {
-            SbaCcfConversation c = null;
             if (associate == null)
             {
-                return c;
+                return null;
             }
-            c = _allConversations.Find(delegate(SbaCcfConversation ccc)
+            return _allConversations.Find(delegate(SbaCcfConversation ccc)
             {
                 // Matches by reference, so an equal associate built separately is not found.
                 return ccc.Associate == associate;
             }
                 );
-            return c;
         }
 
         /// <summary>
@@ -490,14 +487,12 @@ namespace Intel.SBA.SbaCcf
         /// </summary>
         private int newConversationHandler(object objAssociate, object objConversation)
         {
-            int res = 0;
             SbaCcfAssociate assoc = tli.AssociateData(objAssociate);
             if (assoc == null || !assoc.IsConnected)
             {
                 SbaCcfException.Throw(String.Format("Invalid Colleague for new conversation"));
             }
-            SbaCcfConversation c = null;
-            c = conversationNew(assoc);
+            SbaCcfConversation c = conversationNew(assoc);
             c.tliData = objConversation;
             if (_newHandler != null)
             {
@@ -511,13 +506,12 @@ namespace Intel.SBA.SbaCcf
                 c.End();
                 c = null;
             }
-            return res;
+            return 0;
         }
 
         private int conversationEventHandler(object objConversation, int type, object data)
         {
-            int res = 0;
-            return res;
+            return 0;
         }
 
       #endregion

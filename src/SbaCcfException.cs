@@ -50,20 +50,17 @@ namespace Intel.SBA.SbaCcf
         /// </summary>
         public static void Throw(string msg)
         {
-            SbaCcfException exc = new SbaCcfException(msg);
-            throw exc;
+            throw new SbaCcfException(msg);
         }
 
         public static void Throw(SbaCcfError err, string msg)
         {
-            SbaCcfException exc = new SbaCcfException(err, msg);
-            throw exc;
+            throw new SbaCcfException(err, msg);
         }
 
         public static void Throw(SbaCcfError err, int detailsID, string msg)
         {
-            SbaCcfException exc = new SbaCcfException(err, detailsID, msg);
-            throw exc;
+            throw new SbaCcfException(err, detailsID, msg);
         }
 
         public void Verbose(out string errMsg, out string details)

@@ -58,14 +58,12 @@ namespace Intel.SBA.SbaCcf
 
         public string tliErrDetails()
         {
-            string res = "NO TLI";
-            return res;
+            return "NO TLI";
         }
         
         private string getVersion()
         {
-            string ver = "NONE";
-            return ver;
+            return "NONE";
         }
         
         public void GetVersion(out string implementation, out string version)
@@ -193,8 +191,7 @@ namespace Intel.SBA.SbaCcf
         /// <returns></returns>
         public List<Object> FindAssociates()
         {
-            var l = new List<Object>();
-            return l;
+            return new List<Object>();
         }
         
         public bool tliAssociateHasThisApp(Object ass)
@@ -204,8 +201,7 @@ namespace Intel.SBA.SbaCcf
 
         public SbaCcfColleague ColleagueData(Object data)
         {
-            SbaCcfColleague col = null;
-            return col;
+            return null;
         }
 
         /// <summary>
@@ -214,8 +210,7 @@ namespace Intel.SBA.SbaCcf
         /// </summary>
         public SbaCcfAssociate AssociateData(Object data)
         {
-            SbaCcfAssociate a = null;
-            return a;
+            return null;
         }
 
         /// <summary>
@@ -227,8 +222,7 @@ namespace Intel.SBA.SbaCcf
         {
             // Always rejects, so InitiateConversation would return null here.
             objConversation = null;
-            bool success = false;
-            return success;
+            return false;
         }
         
         /// <summary>
