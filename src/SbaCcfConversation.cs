@@ -131,7 +131,7 @@ namespace Intel.SBA.SbaCcf
 
         internal SbaCcfConversationState Accept()
         {
-              Type = SbaCcfConversationType.Conversation_Responder;
+            Type = SbaCcfConversationType.Conversation_Responder;
             State = SbaCcfConversationState.Invitation_Accepted;
             State = SbaCcfConversationState.Conversing;
             Converse();
@@ -159,7 +159,8 @@ namespace Intel.SBA.SbaCcf
         /// Conversation_Inactive.
         /// </summary>
         public SbaCcfConversationState Converse()
-        {chkState();
+        {
+            chkState();
             if (State == SbaCcfConversationState.Conversing && receive() == 0)
                 State = SbaCcfConversationState.Conversing;
             return State;
@@ -241,9 +242,9 @@ namespace Intel.SBA.SbaCcf
         
 
 
-private List<string> _messages = null;
+        private List<string> _messages = null;
 
-#region Conversations
+        #region Conversations
 
    	public bool HaveReceivedMessages
    	{
@@ -285,7 +286,7 @@ private List<string> _messages = null;
    		return msg;
    	}
 
-#endregion
+        #endregion
 
    	/// <summary>
    	/// error handler for sendMessage/channelsendmessage
@@ -305,10 +306,10 @@ private List<string> _messages = null;
    		return SbaCcf.tli.SendMessage(this.tliData, msg, errHandler);
    	}
         
-/// <summary>
-/// Must stay ahead of _receiveBuffer in initialisation order; because it is static, it is set
-/// before any instance field.
-/// </summary>
-private static readonly int MAX_MSG_SIZE = 16 * 1024;
+        /// <summary>
+        /// Must stay ahead of _receiveBuffer in initialisation order; because it is static, it is set
+        /// before any instance field.
+        /// </summary>
+        private static readonly int MAX_MSG_SIZE = 16 * 1024;
     }
 }
