@@ -31,7 +31,7 @@ namespace Intel.SBA.SbaCcf
         
 
         List<Object> FindAssociates();
-        bool tliAssociateHasThisApp(Object ass);
+        bool tliAssociateHasThisApp(Object dataAssociate);
         string tliAppCurrent();
         SbaCcfAssociate AssociateData(Object data);
         SbaCcfColleague ColleagueData(Object data);

@@ -381,10 +381,10 @@ namespace Intel.SBA.SbaCcf
             {
                 return null;
             }
-            return _allConversations.Find(delegate(SbaCcfConversation ccc)
+            return _allConversations.Find(delegate(SbaCcfConversation conversation)
             {
                 // Matches by reference, so an equal associate built separately is not found.
-                return ccc.Associate == associate;
+                return conversation.Associate == associate;
             }
                 );
         }

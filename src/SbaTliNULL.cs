@@ -194,7 +194,7 @@ namespace Intel.SBA.SbaCcf
             return new List<Object>();
         }
         
-        public bool tliAssociateHasThisApp(Object ass)
+        public bool tliAssociateHasThisApp(Object dataAssociate)
         {
             return false;
         }

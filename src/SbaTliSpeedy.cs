@@ -123,9 +123,9 @@ namespace Intel.SBA.SbaCcf
             return new List<Object>(_tli.FindPeers());
         }
 
-        public bool tliAssociateHasThisApp(Object ass)
+        public bool tliAssociateHasThisApp(Object dataAssociate)
         {
-            return _tli.HasThisApp((TliPeer)ass);
+            return _tli.HasThisApp((TliPeer)dataAssociate);
         }
 
         public string tliAppCurrent()
